@@ -1,0 +1,28 @@
+namespace LibSCOR.Trace_Exception
+{
+    public enum CodeErreurSCOR : short
+    {
+        SUCCES = 0,                        //Aucune erreur
+        ERR_MEMOIRE = -1,                  //Erreur d'allocation mémoire
+        ERR_PTR_INVALIDE = -2,             //Pointeur invalide (ptr == NULL)
+        ERR_PARAMETRE_INVALIDE = -3,       //Paramètre invalide 
+        ERR_BUFFER_TROP_PETIT = -4,        //Buffer fournit par l'appelant trop petit
+        ERR_DATE_INVALIDE = -5,            //La date courante n'est pas comprise dans la période de validité
+        ERR_DOSSIER_INTROUVABLE = -6,      //Dossier intouvable
+        ERR_FICHIER_INTROUVABLE = -7,      //Fichier intouvable
+        ERR_PROBLEME_CONNEXION = -8,       //Problème de connexion: impossible de récupérer les informations
+        ERR_PROP_INTROUVABLE = -30,        //Propriété intouvable
+        ERR_PROP_INVALIDE = -31,           //Propriété invalide
+        ERR_CERTIF_INTROUVABLE = -60,      //Certificat introuvable
+        ERR_CERTIF_INVALIDE = -61,         //Certificat invalide
+        ERR_CERTIF_REVOQUE = -62,          //Certificat révoqué
+        ERR_LISTE_REVOCATION_INVALIDE = -63,//Liste de révocation invalide
+        ERR_CHAINE_CERTIF_INVALIDE = -64,  //Chaîne de certification invalide
+        ERR_CONNEXION_SERVEUR = -65,       //Impossible de se connecter au serveur LDAP
+        ERR_LISTE_REVOCATION_INTROUVABLE = -66,//Liste de révocation intouvable
+        ERR_CERTIF_PERIME = -67,           //Certificat perimé(date dépassée)
+        ERR_OPENSSL_EXE_INTROUVABLE = -70, //Le fichier OpenSSL.exe introuvable 
+        ERR_OPENSSL = -71,                 //OpenSSL
+        ERR_INCONNUE = -1000               //Erreur inconnue
+    }
+}
