@@ -44,6 +44,25 @@ namespace LibSCOR.Certificats
         }
 
         /// <summary>
+        /// Methode permettant de convertir une CRL au format DER en X509Crl
+        /// </summary>
+        /// <param name="bytesCRL">La CRL sous forme d'octets</param>
+        /// <returns>La CRL, ou null si les octets ne sont pas une CRL</returns>
+        public static X509Crl ConvertCRL(byte[] bytesCRL)
+        {
+            TraceSCOR.TraceCom(@"Convertit une liste de révocation au format X509Crl");
+
+            try
+            {
+                return new X509CrlParser().ReadCrl(bytesCRL);
+            }
+            catch (Exception)
+            {
+                return null;
+            }
+        }
+
+        /// <summary>
         /// Both the test and production values are accepted, so the same build works in either
         /// environment.
         /// </summary>

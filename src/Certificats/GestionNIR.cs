@@ -7,6 +7,7 @@ using LibSCOR.Trace_Exception;
 using Org.BouncyCastle.Crypto;
 using Org.BouncyCastle.Security;
 using Org.BouncyCastle.X509;
+using X509Certificate = Org.BouncyCastle.X509.X509Certificate;
 
 namespace LibSCOR.Certificats
 {

@@ -2,6 +2,7 @@ using LibSCOR.LDAP;
 using LibSCOR.Trace_Exception;
 using Org.BouncyCastle.Security;
 using Org.BouncyCastle.X509;
+using X509Certificate = Org.BouncyCastle.X509.X509Certificate;
 using System;
 using System.Security.Cryptography.X509Certificates;
 

@@ -48,9 +48,9 @@ namespace LibSCOR.LDAP
             }
             catch (Exception)
             {
-                // Every failure, including a bad certificate blob, is reported as ERR_LDAP and the
+                // Every failure, including a bad certificate blob, is reported as ERR_CONNEXION_SERVEUR and the
                 // cause is lost.
-                throw new ExceptionsSCOR(CodeErreurSCOR.ERR_LDAP);
+                throw new ExceptionsSCOR(CodeErreurSCOR.ERR_CONNEXION_SERVEUR);
             }
             return null;
         }
@@ -90,7 +90,7 @@ namespace LibSCOR.LDAP
             }
             catch (Exception)
             {
-                throw new ExceptionsSCOR(CodeErreurSCOR.ERR_LDAP);
+                throw new ExceptionsSCOR(CodeErreurSCOR.ERR_CONNEXION_SERVEUR);
             }
             return null;
         }
@@ -128,7 +128,7 @@ namespace LibSCOR.LDAP
             }
             catch (Exception)
             {
-                throw new ExceptionsSCOR(CodeErreurSCOR.ERR_LDAP);
+                throw new ExceptionsSCOR(CodeErreurSCOR.ERR_CONNEXION_SERVEUR);
             }
             return null;
         }
@@ -147,12 +147,12 @@ namespace LibSCOR.LDAP
             try
             {
                 // When no CRL is found, GetCRLByte returns null and the parser throws, which is
-                // then reported as ERR_LDAP.
+                // then reported as ERR_CONNEXION_SERVEUR.
                 CRL = new Org.BouncyCastle.X509.X509CrlParser().ReadCrl(GetCRLByte(adresseLDAPCRL));
             }
             catch (Exception)
             {
-                throw new ExceptionsSCOR(CodeErreurSCOR.ERR_LDAP);
+                throw new ExceptionsSCOR(CodeErreurSCOR.ERR_CONNEXION_SERVEUR);
             }
             return CRL;
         }

@@ -162,7 +162,7 @@ namespace LibSCOR.OpenSSL
                 // hash value, because newlines are dropped.
                 toReturn = output.ToString();
 
-                // Any non-zero exit code becomes ERR_EXECUTION_OPENSSL, whatever OpenSSL reported;
+                // Any non-zero exit code becomes ERR_OPENSSL, whatever OpenSSL reported;
                 // the error text is written only to the console.
                 if (proc.ExitCode != 0)
                 {
@@ -171,7 +171,7 @@ namespace LibSCOR.OpenSSL
                     {
                         Console.WriteLine(line);
                     }
-                    throw new ExceptionsSCOR(CodeErreurSCOR.ERR_EXECUTION_OPENSSL);
+                    throw new ExceptionsSCOR(CodeErreurSCOR.ERR_OPENSSL);
                 }
             }
             catch (ExceptionsSCOR scor)

@@ -48,7 +48,7 @@ namespace LibSCOR.Tools
             object valeur;
             if (!m_mapProps.TryGetValue(cle, out valeur))
             {
-                throw new ExceptionsSCOR(CodeErreurSCOR.PROP_IMP, "Propriete " + cle + " inexistante.");
+                throw new ExceptionsSCOR(CodeErreurSCOR.ERR_PROP_INTROUVABLE, "Propriete " + cle + " inexistante.");
             }
 
             return valeur;
@@ -67,7 +67,7 @@ namespace LibSCOR.Tools
             // Sinon passe à la propriété suivante 
             if (valeur.GetType() != typeof(Entite))
             {
-                throw new ExceptionsSCOR(CodeErreurSCOR.PROP_IMP, "Sous-entite " + cle + " inexistante.");
+                throw new ExceptionsSCOR(CodeErreurSCOR.ERR_PROP_INTROUVABLE, "Sous-entite " + cle + " inexistante.");
             }
 
             return ((Entite)valeur).GetProp(chemin);
@@ -94,7 +94,7 @@ namespace LibSCOR.Tools
                 else if (Nullable.GetUnderlyingType(typeof(T)) != null) // si l'élément demandé est un Nullable<...>
                 {
                     // Convert.ChangeType throws on null for value types, so a null property asked
-                    // for as a Nullable ends up as TYP_IMP rather than null.
+                    // for as a Nullable ends up as ERR_PROP_INVALIDE rather than null.
                     var = Convert.ChangeType(var, Nullable.GetUnderlyingType(typeof(T)));
                     valeur = (T)var;
                 }
@@ -103,9 +103,9 @@ namespace LibSCOR.Tools
             }
             catch (Exception e)
             {
-                // Conversion failures are reported as TYP_IMP, with the inner exception text
+                // Conversion failures are reported as ERR_PROP_INVALIDE, with the inner exception text
                 // included in the message.
-                throw new ExceptionsSCOR(CodeErreurSCOR.TYP_IMP, "Propriete " + cle + " invalide. " + e);
+                throw new ExceptionsSCOR(CodeErreurSCOR.ERR_PROP_INVALIDE, "Propriete " + cle + " invalide. " + e);
             }
 
             return valeur;

@@ -36,7 +36,7 @@ namespace LibSCOR.Tools
             // The truncated copy is written first, then the call fails, so the caller still gets a
             // terminated prefix.
             if (tampon.Length > TaillePtr - 1)
-                throw new ExceptionsSCOR(CodeErreurSCOR.M_TAILLE);
+                throw new ExceptionsSCOR(CodeErreurSCOR.ERR_BUFFER_TROP_PETIT);
         }
 
         // ------------------------------------------------------------------
@@ -58,7 +58,7 @@ namespace LibSCOR.Tools
         {
             DateTime result;
             if (!DateTime.TryParseExact(date, format, CultureInfo.InvariantCulture, DateTimeStyles.None, out result)) {
-                throw new ExceptionsSCOR(CodeErreurSCOR.DATE_INV);
+                throw new ExceptionsSCOR(CodeErreurSCOR.ERR_DATE_INVALIDE);
             }
             return result;
         }
@@ -94,7 +94,7 @@ namespace LibSCOR.Tools
         {
             // Only length is checked, not digits. "20240131" becomes "2024-01-31".
             if (date == null || date.Length != 8) {
-                throw new ExceptionsSCOR(CodeErreurSCOR.DATE_INV);
+                throw new ExceptionsSCOR(CodeErreurSCOR.ERR_DATE_INVALIDE);
             }
 
             // The later insert is done first so that the first insert does not shift index 6.

@@ -21,8 +21,14 @@ namespace LibSCOR.Trace_Exception
         ERR_CONNEXION_SERVEUR = -65,       //Impossible de se connecter au serveur LDAP
         ERR_LISTE_REVOCATION_INTROUVABLE = -66,//Liste de révocation intouvable
         ERR_CERTIF_PERIME = -67,           //Certificat perimé(date dépassée)
+        ERR_CHEMIN_CERTIF = -68,           //Certificat absent du magasin: chemin du certificat extrait introuvable
+        ERR_CHEMIN_CRL = -69,              //Chemin de la liste de révocation introuvable
         ERR_OPENSSL_EXE_INTROUVABLE = -70, //Le fichier OpenSSL.exe introuvable 
         ERR_OPENSSL = -71,                 //OpenSSL
+        ERR_FICH_NON_TRAITE = -72,         //Fichier non traité: openssl.exe absent du dossier donné
+        ERR_VERIF_CERTIF_AUTORITE = -73,   //Vérification du certificat par les certificats d'autorité échouée
+        ERR_VERIF_CERTIF_REX = -74,        //Vérification du certificat par la liste de révocation échouée
+        ERR_NIR_MAJ_CA_MA = -75,           //Certificat AMO ou AMC introuvable ou invalide
         ERR_INCONNUE = -1000               //Erreur inconnue
     }
 }

@@ -15,34 +15,34 @@ namespace LibSCOR.Trace_Exception
         private CodeErreurSCOR m_CodErr;
 
         /// <summary>
-        /// Wording for each error code. Any code without an entry falls back to the INCONNU text in
-        /// GetLibelle, so INCONNU must stay in this table.
+        /// Wording for each error code. Any code without an entry falls back to the ERR_INCONNUE text in
+        /// GetLibelle, so ERR_INCONNUE must stay in this table.
         /// </summary>
         private static SortedDictionary<CodeErreurSCOR, string> s_TabLib = new SortedDictionary<CodeErreurSCOR, string>
         {
-            {CodeErreurSCOR.PasErreur,"Aucune erreur."},
-            {CodeErreurSCOR.M_MEMOIRE,"Erreur liée à la memoire."},
-            {CodeErreurSCOR.PTR_NULL,"Pointeur invalide."},
-            {CodeErreurSCOR.PARAM_INV,"Paramètre invalide."},
-            {CodeErreurSCOR.M_TAILLE,"Buffer trop petit."},
-            {CodeErreurSCOR.DATE_INV,"Format de date invalide."},
-            {CodeErreurSCOR.FOLDER_NOT_FOUND,"Dossier introuvable."},
-            {CodeErreurSCOR.FILE_NOT_FOUND,"Fichier introuvable."},
-            {CodeErreurSCOR.SERVEUR,"Un problème de connexion est survenu."},
-            {CodeErreurSCOR.PROP_IMP,"Propriété inexistante."},
-            {CodeErreurSCOR.TYP_IMP,"Propriété invalide."},
-            {CodeErreurSCOR.IMPOSSIBLE_CHARGER_FICHIER_CERTIFICAT, "Impossible de charger les certificats du magasin."},
-            {CodeErreurSCOR.CERT_NON_VALIDE, "Le certificat est invalide."},
-            {CodeErreurSCOR.CERT_REVOQUE, "Le certificat est révoqué." },
-            {CodeErreurSCOR.CRL_NON_VALIDE, "La liste de révocation est invalide."},
-            {CodeErreurSCOR.CHAINE_GENSC_NON_VALIDE, "La chaîne de certification émise par le serveur est invalide."},
-            {CodeErreurSCOR.SERVEUR_GENSC_INDISPONIBLE, "Le service de chiffrement en ligne est indisponible. Veuillez rééssayer ultérieurement."},
-            {CodeErreurSCOR.ECHEC_RECUPERATION_CRL, "La liste de révocation est introuvable."},
-            {CodeErreurSCOR.CERT_PERIME, "Le certificat est périmé."},
+            {CodeErreurSCOR.SUCCES,"Aucune erreur."},
+            {CodeErreurSCOR.ERR_MEMOIRE,"Erreur liée à la memoire."},
+            {CodeErreurSCOR.ERR_PTR_INVALIDE,"Pointeur invalide."},
+            {CodeErreurSCOR.ERR_PARAMETRE_INVALIDE,"Paramètre invalide."},
+            {CodeErreurSCOR.ERR_BUFFER_TROP_PETIT,"Buffer trop petit."},
+            {CodeErreurSCOR.ERR_DATE_INVALIDE,"Format de date invalide."},
+            {CodeErreurSCOR.ERR_DOSSIER_INTROUVABLE,"Dossier introuvable."},
+            {CodeErreurSCOR.ERR_FICHIER_INTROUVABLE,"Fichier introuvable."},
+            {CodeErreurSCOR.ERR_PROBLEME_CONNEXION,"Un problème de connexion est survenu."},
+            {CodeErreurSCOR.ERR_PROP_INTROUVABLE,"Propriété inexistante."},
+            {CodeErreurSCOR.ERR_PROP_INVALIDE,"Propriété invalide."},
+            {CodeErreurSCOR.ERR_CERTIF_INTROUVABLE, "Impossible de charger les certificats du magasin."},
+            {CodeErreurSCOR.ERR_CERTIF_INVALIDE, "Le certificat est invalide."},
+            {CodeErreurSCOR.ERR_CERTIF_REVOQUE, "Le certificat est révoqué." },
+            {CodeErreurSCOR.ERR_LISTE_REVOCATION_INVALIDE, "La liste de révocation est invalide."},
+            {CodeErreurSCOR.ERR_CHAINE_CERTIF_INVALIDE, "La chaîne de certification émise par le serveur est invalide."},
+            {CodeErreurSCOR.ERR_CONNEXION_SERVEUR, "Le service de chiffrement en ligne est indisponible. Veuillez rééssayer ultérieurement."},
+            {CodeErreurSCOR.ERR_LISTE_REVOCATION_INTROUVABLE, "La liste de révocation est introuvable."},
+            {CodeErreurSCOR.ERR_CERTIF_PERIME, "Le certificat est périmé."},
 
-            {CodeErreurSCOR.OPENSSL_NON_TROUVE, "L'exécutable openssl.exe est introuvable."},
-            {CodeErreurSCOR.ECHEC_COMMANDES_OPENSSL, "Une commande openssl a échoué."},
-            {CodeErreurSCOR.INCONNU,"Erreur inconnue."}
+            {CodeErreurSCOR.ERR_OPENSSL_EXE_INTROUVABLE, "L'exécutable openssl.exe est introuvable."},
+            {CodeErreurSCOR.ERR_OPENSSL, "Une commande openssl a échoué."},
+            {CodeErreurSCOR.ERR_INCONNUE,"Erreur inconnue."}
         };
 
         //----------------------------------------------------------------------------------
@@ -70,7 +70,7 @@ namespace LibSCOR.Trace_Exception
             // Unknown or newly added codes get the generic message instead of a
             // KeyNotFoundException.
             if (!s_TabLib.ContainsKey(CodErr))
-                return s_TabLib[CodeErreurSCOR.INCONNU];
+                return s_TabLib[CodeErreurSCOR.ERR_INCONNUE];
             return s_TabLib[CodErr];
         }
 
