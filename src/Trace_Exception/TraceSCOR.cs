@@ -86,12 +86,11 @@ namespace LibSCOR.Trace_Exception
                         //On ne veut que les lignes de la forme "Nom_Fonction Niveau"
                         if (TabTrace.Length == 2)
                         {
-                            // The level may be a name in lower case ("normal") or a number.
-                            // Enum.Parse is case-sensitive here, so lower-cased names fail, and
+                            // The level may be a name in any case ("normal") or a number;
                             // any number is accepted, even one outside the enum. A parse failure
                             // or a duplicate function name throws, and the catch below silently
                             // keeps only the entries added before it.
-                            Niveau N = (Niveau)Enum.Parse(typeof(Niveau), TabTrace[1]);                            
+                            Niveau N = (Niveau)Enum.Parse(typeof(Niveau), TabTrace[1], true);                            
                             s_MTraceLevel.Add(TabTrace[0], N);
                         }
                     }
