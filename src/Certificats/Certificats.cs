@@ -137,9 +137,8 @@ namespace LibSCOR.Certificats
                 {
                     X509Extension extension = enumeratorExtensions.Current;
 
-                    // The friendly name is compared in French, so on a system in another language
-                    // the key-usage check is skipped and the certificate is accepted.
-                    if (extension.Oid.FriendlyName == @"Utilisation de la clé")
+                    // The key-usage extension is found by its OID, whatever the system language.
+                    if (extension.Oid.Value == @"2.5.29.15")
                     {
                         X509KeyUsageFlags keyUsage = ((X509KeyUsageExtension)extension).KeyUsages;
                         string tabKeyUsage = keyUsage.ToString();

@@ -10,6 +10,7 @@
 #   cn=AMO-REVOQUE           revoked in the CRL
 #   cn=AMO-PERIME            expired
 #   cn=AMO-AUTRE-O           another organisation
+#   cn=AMO-SANS-CHIFFREMENT  without the keyEncipherment key usage
 set -euo pipefail
 PORT=${ANNUAIRE_PORT:-3389}
 DOSSIER=${ANNUAIRE_DOSSIER:-/tmp/libscor-annuaire}
@@ -47,6 +48,8 @@ basicConstraints = critical, CA:true
 keyUsage = critical, keyCertSign, cRLSign
 [ fin ]
 keyUsage = digitalSignature, nonRepudiation, keyEncipherment
+[ fin_sans_chiffrement ]
+keyUsage = digitalSignature, nonRepudiation
 FIN
 touch index.txt
 echo 1000 > serial
@@ -68,6 +71,7 @@ certificat AMO-TEST "$O" fin
 certificat AMO-REVOQUE "$O" fin
 certificat AMO-PERIME "$O" fin -startdate 20200101000000Z -enddate 20210101000000Z
 certificat AMO-AUTRE-O AUTRE-ORGANISME fin
+certificat AMO-SANS-CHIFFREMENT "$O" fin_sans_chiffrement
 openssl ca -config ac.cnf -revoke AMO-REVOQUE.pem 2>/dev/null
 openssl ca -config ac.cnf -gencrl -out AC-FACTURATION-TEST.crl.pem 2>/dev/null
 openssl crl -in AC-FACTURATION-TEST.crl.pem -outform DER -out AC-FACTURATION-TEST.crl

@@ -189,6 +189,9 @@ namespace LibSCOR.Tests
             Assert.Equal(CodeErreurSCOR.ERR_CERTIF_PERIME, FctExportees.NIR_Chiffrer(Adresses("AMO-PERIME"), Fichiers()));
             Assert.Equal(CodeErreurSCOR.ERR_NIR_MAJ_CA_MA, FctExportees.SCOR_Chiffrer(Adresses("AMO-AUTRE-O"), Fichiers()));
             Assert.Equal(CodeErreurSCOR.ERR_CERTIF_INVALIDE, FctExportees.NIR_Chiffrer(Adresses("AMO-AUTRE-O"), Fichiers()));
+            // Certificat sans l'usage keyEncipherment
+            Assert.Equal(CodeErreurSCOR.ERR_NIR_MAJ_CA_MA, FctExportees.SCOR_Chiffrer(Adresses("AMO-SANS-CHIFFREMENT"), Fichiers()));
+            Assert.Equal(CodeErreurSCOR.ERR_CERTIF_INVALIDE, FctExportees.NIR_Chiffrer(Adresses("AMO-SANS-CHIFFREMENT"), Fichiers()));
             Assert.False(File.Exists(Path.Combine(Travail, "factures.pkcs7")));
         }
 
