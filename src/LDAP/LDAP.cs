@@ -48,8 +48,8 @@ namespace LibSCOR.LDAP
             }
             catch (Exception)
             {
-                // Every failure, including a bad certificate blob, is reported as ERR_CONNEXION_SERVEUR and the
-                // cause is lost.
+                // Every failure, including a bad certificate blob, is reported as
+                // ERR_CONNEXION_SERVEUR and the cause is lost.
                 throw new ExceptionsSCOR(CodeErreurSCOR.ERR_CONNEXION_SERVEUR);
             }
             return null;
