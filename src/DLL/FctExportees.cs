@@ -91,7 +91,7 @@ namespace LibSCOR.DLL
                 string cheminCertifTMP = tempFolder + @"\" + nomCertif;
                 TraceSCOR.TraceCom("cheminCertif = " + cheminCertif);
                 TraceSCOR.TraceCom("cheminCertifTMP = " + cheminCertifTMP);
-                System.IO.File.Copy(cheminCertif + ".pem", cheminCertifTMP + ".pem");
+                System.IO.File.Copy(cheminCertif + ".pem", cheminCertifTMP + ".pem", true);
                 OpenSSL.OpenSSL.PemToCer(cheminOpenSSL, cheminCertifTMP + ".pem");
                 File.Delete(cheminCertifTMP + ".pem");
                 X509Certificate2 nvCertif = new X509Certificate2(cheminCertifTMP + ".cer");

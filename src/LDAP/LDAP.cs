@@ -29,7 +29,11 @@ namespace LibSCOR.LDAP
                 de.AuthenticationType = AuthenticationTypes.FastBind;
                 DirectorySearcher search = new DirectorySearcher(de);
 
-                foreach (SearchResult sr in search.FindAll())
+                // L'entrée, la recherche et ses résultats sont libérés à la sortie, même au premier trouvé
+                using (de)
+                using (search)
+                using (SearchResultCollection resultats = search.FindAll())
+                foreach (SearchResult sr in resultats)
                 {
                     ResultPropertyCollection rp = sr.Properties;
                     foreach (String name in rp.PropertyNames)
@@ -71,7 +75,10 @@ namespace LibSCOR.LDAP
                 de.AuthenticationType = AuthenticationTypes.FastBind;
                 DirectorySearcher search = new DirectorySearcher(de);
 
-                foreach (SearchResult sr in search.FindAll())
+                using (de)
+                using (search)
+                using (SearchResultCollection resultats = search.FindAll())
+                foreach (SearchResult sr in resultats)
                 {
                     ResultPropertyCollection rp = sr.Properties;
                     foreach (String name in rp.PropertyNames)
@@ -111,7 +118,10 @@ namespace LibSCOR.LDAP
                 de.AuthenticationType = AuthenticationTypes.FastBind;
                 DirectorySearcher search = new DirectorySearcher(de);
 
-                foreach (SearchResult sr in search.FindAll())
+                using (de)
+                using (search)
+                using (SearchResultCollection resultats = search.FindAll())
+                foreach (SearchResult sr in resultats)
                 {
                     ResultPropertyCollection rp = sr.Properties;
                     foreach (String name in rp.PropertyNames)

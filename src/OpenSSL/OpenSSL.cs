@@ -146,10 +146,10 @@ namespace LibSCOR.OpenSSL
                     if (!String.IsNullOrEmpty(e.Data)) errput.Append(e.Data);
                 };
                 proc.Start();
-                // Only standard output is read asynchronously; standard error is redirected but
-                // its event is never started, so errput stays empty and the ErrorDataReceived
-                // handler is never called.
+                // Both streams are read asynchronously, so a long error output cannot fill its pipe
+                // and block the child.
                 proc.BeginOutputReadLine();
+                proc.BeginErrorReadLine();
 
                 // Waits with no timeout, so a child process that never exits blocks the caller
                 // indefinitely.
@@ -166,11 +166,7 @@ namespace LibSCOR.OpenSSL
                 // the error text is written only to the console.
                 if (proc.ExitCode != 0)
                 {
-                    String line;
-                    while ((line = proc.StandardError.ReadLine()) != null)
-                    {
-                        Console.WriteLine(line);
-                    }
+                    Console.WriteLine(errput);
                     throw new ExceptionsSCOR(CodeErreurSCOR.ERR_OPENSSL);
                 }
             }
@@ -356,9 +352,9 @@ namespace LibSCOR.OpenSSL
                 string messageVerification = AppelOpenSLL(cheminOpenSSL, MakeCmdVerifyAuthorityCertif(cheminTMP, cheminCertifPEM));
                 TraceSCOR.TraceCom(@"messageVerification = " + messageVerification);
 
-                // Success is detected by "OK" anywhere in standard output; a non-zero exit has
+                // Success is the ": OK" that ends standard output ("chemin: OK"); a non-zero exit has
                 // already thrown in AppelOpenSLL.
-                if (!messageVerification.Contains("OK"))
+                if (!messageVerification.EndsWith(": OK"))
                     throw new ExceptionsSCOR(CodeErreurSCOR.ERR_VERIF_CERTIF_AUTORITE);
 
                 TraceSCOR.TraceCom(@"MakeCmdVerifyCRLCertif");
@@ -367,7 +363,7 @@ namespace LibSCOR.OpenSSL
                 messageVerification = AppelOpenSLL(cheminOpenSSL, MakeCmdVerifyCRLCertif(cheminTMP, cheminCertifPEM));
                 TraceSCOR.TraceCom(@"messageVerification = " + messageVerification);
 
-                if (!messageVerification.Contains("OK"))
+                if (!messageVerification.EndsWith(": OK"))
                     throw new ExceptionsSCOR(CodeErreurSCOR.ERR_VERIF_CERTIF_REX);
 
             }

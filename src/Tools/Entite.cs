@@ -65,7 +65,7 @@ namespace LibSCOR.Tools
                 return valeur;
             }
             // Sinon passe à la propriété suivante 
-            if (valeur.GetType() != typeof(Entite))
+            if (!(valeur is Entite))
             {
                 throw new ExceptionsSCOR(CodeErreurSCOR.ERR_PROP_INTROUVABLE, "Sous-entite " + cle + " inexistante.");
             }
@@ -99,7 +99,7 @@ namespace LibSCOR.Tools
                     valeur = (T)var;
                 }
                 else
-                    valeur = (T)Convert.ChangeType(var, typeof(T));
+                    valeur = var is T ? (T)var : (T)Convert.ChangeType(var, typeof(T));
             }
             catch (Exception e)
             {

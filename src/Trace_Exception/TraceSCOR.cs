@@ -163,8 +163,7 @@ namespace LibSCOR.Trace_Exception
             }
             foreach (object Obj in TabObj)
             {
-                // A null element throws NullReferenceException here.
-                Sw.WriteLine("\t\t# " + Obj.ToString());
+                Sw.WriteLine("\t\t# " + Obj);
             }
             Sw.Close();
         }

@@ -13,14 +13,19 @@ namespace System.DirectoryServices
         FastBind = 32
     }
 
-    public class DirectoryEntry
+    // L'entrée, la recherche et ses résultats ne gardent rien d'ouvert : Dispose n'a rien à libérer
+    public class DirectoryEntry : IDisposable
     {
         public string Path { get; set; }
 
         public AuthenticationTypes AuthenticationType { get; set; }
+
+        public void Dispose()
+        {
+        }
     }
 
-    public class DirectorySearcher
+    public class DirectorySearcher : IDisposable
     {
         private readonly DirectoryEntry m_entree;
 
@@ -29,7 +34,11 @@ namespace System.DirectoryServices
             m_entree = entree;
         }
 
-        public List<SearchResult> FindAll()
+        public void Dispose()
+        {
+        }
+
+        public SearchResultCollection FindAll()
         {
             // "LDAP://hote:port/dn": le port par défaut est 389
             string chemin = m_entree.Path.Substring(m_entree.Path.IndexOf("://", StringComparison.Ordinal) + 3);
@@ -44,7 +53,7 @@ namespace System.DirectoryServices
                 hote = hote.Substring(0, deuxPoints);
             }
 
-            List<SearchResult> resultats = new List<SearchResult>();
+            SearchResultCollection resultats = new SearchResultCollection();
             LdapConnection connexion = new LdapConnection();
             try
             {
@@ -70,6 +79,13 @@ namespace System.DirectoryServices
                     connexion.Disconnect();
             }
             return resultats;
+        }
+    }
+
+    public class SearchResultCollection : List<SearchResult>, IDisposable
+    {
+        public void Dispose()
+        {
         }
     }
 

@@ -115,6 +115,9 @@ namespace LibSCOR.Tests
         [Fact]
         public void AjouterX509Pem()
         {
+            // Un fichier .pem illisible fait échouer openssl, et l'appel suivant n'en garde aucune trace
+            File.WriteAllText(Path.Combine(Travail, "AMO-TEST.pem"), Contenu);
+            Assert.Equal(CodeErreurSCOR.ERR_OPENSSL, FctExportees.SCOR_AjouterX509Pem(CheminOpenSSL, Travail, "AMO-TEST"));
             Assert.Equal(CodeErreurSCOR.SUCCES, FctExportees.SCOR_AjouterX509Pem(CheminOpenSSL, Pki, "AMO-TEST"));
             Assert.Equal(EmpreinteFichier("AMO-TEST"), Empreinte("AMO-TEST"));
         }

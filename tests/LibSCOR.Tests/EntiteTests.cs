@@ -56,6 +56,26 @@ namespace LibSCOR.Tests
                 Assert.Equal("", buf.ToString());
                 // Le chemin traverse une valeur qui n'est pas une entité
                 Assert.Equal(CodeErreurSCOR.ERR_PROP_INTROUVABLE, FctExportees.SCOR_GetProp(ent, "nom/ville", buf.Ptr, buf.Taille));
+                FctExportees.SCOR_SetProp(ent, "vide", null);
+                Assert.Equal(CodeErreurSCOR.ERR_PROP_INTROUVABLE, FctExportees.SCOR_GetProp(ent, "vide/ville", buf.Ptr, buf.Taille));
+            }
+        }
+
+        class SousEntite : Entite { }
+
+        [Fact]
+        public void SousClasseDEntite()
+        {
+            // Une sous-classe d'Entite se traverse et se complète comme une Entite
+            Entite ent, sous = new SousEntite();
+            FctExportees.SCOR_AllouerEntite(out ent);
+            FctExportees.SCOR_SetProp(sous, "nom", "Dupont");
+            FctExportees.SCOR_SetPropHandle(ent, "patient", sous);
+            FctExportees.SCOR_SetProp(ent, "patient/ville", "Lyon");
+            using (Buffer buf = new Buffer(16))
+            {
+                Assert.Equal(CodeErreurSCOR.SUCCES, FctExportees.SCOR_GetProp(ent, "patient/nom", buf.Ptr, buf.Taille));
+                Assert.Equal("Dupont", buf.ToString());
             }
         }
 

@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using LibSCOR.DLL;
 using LibSCOR.Trace_Exception;
@@ -7,13 +8,15 @@ namespace LibSCOR.Tests
 {
     public class TraceTests
     {
-        static string Tracer(string parametres)
+        static string Tracer(string parametres, Action appel = null)
         {
             File.WriteAllText(TraceSCOR.FICHIER_CONFIG, "[trace]\n" + parametres);
             try
             {
                 TraceSCOR.InitTraceSCOR();
                 Assert.Equal(CodeErreurSCOR.SUCCES, FctExportees.SCOR_SupprimerX509("trace-absent"));
+                if (appel != null)
+                    appel();
                 return File.Exists(TraceSCOR.FICHIER_SORTIE) ? File.ReadAllText(TraceSCOR.FICHIER_SORTIE) : "";
             }
             finally
@@ -44,6 +47,14 @@ namespace LibSCOR.Tests
             Assert.Contains("# Début de la suppression d'un certificat du magasin", log);
 
             Assert.Equal("", Tracer("SCOR_AjouterX509 maximum\n"));
+
+            // Un commentaire nul ne fait pas échouer l'appelant
+            log = Tracer("SCOR_SupprimerX509 maximum\n", () =>
+            {
+                TraceSCOR.TraceFct("SCOR_SupprimerX509", true);
+                TraceSCOR.TraceCom("avant", null, "après");
+            });
+            Assert.Contains("\t\t# avant\n\t\t# \n\t\t# après\n", log.Replace("\r", ""));
         }
     }
 }
