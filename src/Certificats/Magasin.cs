@@ -32,7 +32,7 @@ namespace LibSCOR.Certificats
                 X509Certificate2Enumerator enumFromStore = ObjStorValidity.Certificates.GetEnumerator();
                 while (enumFromStore.MoveNext())
                 {
-                    X509Certificate2 Cert_Generique = (X509Certificate2)enumFromStore.Current;
+                    X509Certificate2 Cert_Generique = enumFromStore.Current;
                     // The Subject is split naively on ',' and '+', so a CN whose value contains a
                     // comma, plus sign or '=' is never matched.
                     string[] substrings = Cert_Generique.Subject.Split(new Char[] { ',', '+' });
@@ -82,7 +82,7 @@ namespace LibSCOR.Certificats
                 X509Certificate2Enumerator enumFromStore = ObjStorValidity.Certificates.GetEnumerator();
                 while (enumFromStore.MoveNext())
                 {
-                    X509Certificate2 Cert_Generique = (X509Certificate2)enumFromStore.Current;
+                    X509Certificate2 Cert_Generique = enumFromStore.Current;
 
                     string[] substrings = Cert_Generique.Subject.Split(new Char[] { ',', '+' });
 
@@ -177,7 +177,7 @@ namespace LibSCOR.Certificats
                 X509Certificate2Enumerator enumFromStore = ObjStorValidity.Certificates.GetEnumerator();
                 while (enumFromStore.MoveNext())
                 {
-                    X509Certificate2 Cert_Generique = (X509Certificate2)enumFromStore.Current;
+                    X509Certificate2 Cert_Generique = enumFromStore.Current;
                     string[] substrings = Cert_Generique.Subject.Split(new Char[] { ',', '+' });
 
                     temp = "";
