@@ -130,7 +130,7 @@ namespace LibSCOR.Certificats
                 return false;
 
             // A substring match on the full Subject, so an empty adresse always passes.
-            if (certifAVerifier.Subject.ToString().Contains(adresse))
+            if (certifAVerifier.Subject.Contains(adresse))
             {
                 X509ExtensionEnumerator enumeratorExtensions = certifAVerifier.Extensions.GetEnumerator();
                 while (enumeratorExtensions.MoveNext())

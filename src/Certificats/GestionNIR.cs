@@ -205,7 +205,6 @@ namespace LibSCOR.Certificats
                 }
                 else
                 {
-                    X509Certificate interCertifBouncy = DotNetUtilities.FromX509Certificate(interCertif);
                     if (interCertif.NotAfter < DateTime.Now.AddDays(15))
                     {
                         TraceSCOR.TraceCom("Le certificat intermédiaire a une date (bientôt) invalide");
@@ -257,7 +256,6 @@ namespace LibSCOR.Certificats
                 }
                 else
                 {
-                    X509Certificate racineCertifBouncy = DotNetUtilities.FromX509Certificate(racineCertif);
                     if (racineCertif.NotAfter < DateTime.Now.AddDays(15))
                     {
                         TraceSCOR.TraceCom("Le certificat racine a une date (bientôt) invalide");
