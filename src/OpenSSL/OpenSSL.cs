@@ -45,7 +45,7 @@ namespace LibSCOR.OpenSSL
             {
                 // The output file name is derived from fileIn, so fileIn with extension "p7m"
                 // produces the same path with ".p7m" next to the input.
-                AppelOpenSLL(cheminOpenSSL, MakeCmdCMS(fileIn, extension, cheminCertif));
+                AppelOpenSSL(cheminOpenSSL, MakeCmdCMS(fileIn, extension, cheminCertif));
             }
             catch (ExceptionsSCOR scor)
             {
@@ -82,7 +82,7 @@ namespace LibSCOR.OpenSSL
                 if (string.IsNullOrEmpty(cheminCertif))
                     throw new ExceptionsSCOR(CodeErreurSCOR.ERR_CHEMIN_CERTIF);
 
-                AppelOpenSLL(cheminOpenSSL, MakeCmdCerToPem(cheminCertif));
+                AppelOpenSSL(cheminOpenSSL, MakeCmdCerToPem(cheminCertif));
             }
             catch (ExceptionsSCOR scor)
             {
@@ -104,7 +104,7 @@ namespace LibSCOR.OpenSSL
         /// <param name="chemin">chemin du répertoire contenant openssl.exe sur le poste de l'utilisateur</param>
         /// <param name="arguments">Les arguments à passer à OpenSSL</param>
         /// <returns>La sortie standard d'OpenSSL</returns>
-        private static string AppelOpenSLL(string chemin, string arguments)
+        private static string AppelOpenSSL(string chemin, string arguments)
         {
             TraceSCOR.TraceCom("Appelle OpenSSL en ligne de commande");
 
@@ -185,7 +185,7 @@ namespace LibSCOR.OpenSSL
         /// <summary>
         /// Génère les arguments pour transformer un certificat .cer en un certificat .pem
         /// </summary>
-        /// <returns>les arguments nécessaire pour AppelOpenSLL</returns>
+        /// <returns>les arguments nécessaire pour AppelOpenSSL</returns>
         private static string MakeCmdCerToPem(string cheminCert)
         {
             TraceSCOR.TraceCom(@"Construit la liste d'arguments à passer à OpenSSL pour la conversion d'un certificat .cer en un certificat .pem");
@@ -200,7 +200,7 @@ namespace LibSCOR.OpenSSL
         /// <summary>
         /// Génère les arguments pour récupérer le hash d'un certificat d'autorité
         /// </summary>
-        /// <returns>les arguments nécessaire pour AppelOpenSLL</returns>
+        /// <returns>les arguments nécessaire pour AppelOpenSSL</returns>
         private static string MakeCmdCerHash(string cheminCert)
         {
             TraceSCOR.TraceCom(@"Obtient le hash d'un certficat d'autorité");
@@ -211,7 +211,7 @@ namespace LibSCOR.OpenSSL
         /// <summary>
         /// Génère les arguments pour transformer une CRL .crl en une CRL .pem
         /// </summary>
-        /// <returns>les arguments nécessaire pour AppelOpenSLL</returns>
+        /// <returns>les arguments nécessaire pour AppelOpenSSL</returns>
         private static string MakeCmdCRLToPem(string cheminCRL)
         {
             TraceSCOR.TraceCom(@"Construit la liste d'arguments à passer à OpenSSL " +
@@ -227,7 +227,7 @@ namespace LibSCOR.OpenSSL
         /// <summary>
         /// Génère les arguments pour récupérer le hash de la CRL
         /// </summary>
-        /// <returns>les arguments nécessaire pour AppelOpenSLL</returns>
+        /// <returns>les arguments nécessaire pour AppelOpenSSL</returns>
         private static string MakeCmdCRLHash(string cheminCRL)
         {
             TraceSCOR.TraceCom(@"Obtient le hash d'une CRL");
@@ -238,7 +238,7 @@ namespace LibSCOR.OpenSSL
         /// <summary>
         /// Génère les arguments pour vérifier le certificat par les certifcats d'autorité
         /// </summary>
-        /// <returns>les arguments nécessaire pour AppelOpenSLL</returns>
+        /// <returns>les arguments nécessaire pour AppelOpenSSL</returns>
         private static string MakeCmdVerifyAuthorityCertif(string cheminRepertoireCertificats, string cheminCertif)
         {
             TraceSCOR.TraceCom(@"Construit la liste d'arguments à passer à OpenSSL " +
@@ -252,7 +252,7 @@ namespace LibSCOR.OpenSSL
         /// <summary>
         /// Génère les arguments pour vérifier le certificat par la CRL
         /// </summary>
-        /// <returns>les arguments nécessaire pour AppelOpenSLL</returns>
+        /// <returns>les arguments nécessaire pour AppelOpenSSL</returns>
         private static string MakeCmdVerifyCRLCertif(string cheminRepertoireCertificats, string cheminCertif)
         {
             TraceSCOR.TraceCom(@"Construit la liste d'arguments à passer à OpenSSL " +
@@ -266,7 +266,7 @@ namespace LibSCOR.OpenSSL
         /// <summary>
         /// Génère les arguments pour encapsuler un fichier dans un CMS
         /// </summary>
-        /// <returns>les arguments nécessaire pour AppelOpenSLL</returns>
+        /// <returns>les arguments nécessaire pour AppelOpenSSL</returns>
         private static string MakeCmdCMS(string fileIn, string extension, string cheminCertif)
         {
             TraceSCOR.TraceCom(@"Construit la liste des arguments à passer à OpenSSL " +
@@ -287,7 +287,7 @@ namespace LibSCOR.OpenSSL
         /// <summary>
         /// Génère les arguments pour recuperer le certif depuis un fichier
         /// </summary>
-        /// <returns>les arguments nécessaire pour AppelOpenSLL</returns>
+        /// <returns>les arguments nécessaire pour AppelOpenSSL</returns>
         private static string MakeCmdRecupPemFromFile(string cheminEmail, string cheminCertif, string cheminMsg)
         {
             TraceSCOR.TraceCom(@"Construit la liste d'arguments à passer à OpenSSL pour l'extraction d'un certificat");
@@ -311,7 +311,7 @@ namespace LibSCOR.OpenSSL
 
             try
             {
-                AppelOpenSLL(cheminOpenSSL, MakeCmdRecupPemFromFile(cheminEmail, cheminCertif, cheminMsg));
+                AppelOpenSSL(cheminOpenSSL, MakeCmdRecupPemFromFile(cheminEmail, cheminCertif, cheminMsg));
             }
             catch (ExceptionsSCOR scor)
             {
@@ -345,22 +345,22 @@ namespace LibSCOR.OpenSSL
                 if (String.IsNullOrEmpty(cheminCertif))
                     throw new ExceptionsSCOR(CodeErreurSCOR.ERR_CHEMIN_CERTIF);
 
-                AppelOpenSLL(cheminOpenSSL, MakeCmdCerToPem(cheminCertif));
+                AppelOpenSSL(cheminOpenSSL, MakeCmdCerToPem(cheminCertif));
                 string cheminCertifPEM = Path.ChangeExtension(cheminCertif, "pem");
 
                 TraceSCOR.TraceCom(@"MakeCmdVerifyAuthorityCertif");
-                string messageVerification = AppelOpenSLL(cheminOpenSSL, MakeCmdVerifyAuthorityCertif(cheminTMP, cheminCertifPEM));
+                string messageVerification = AppelOpenSSL(cheminOpenSSL, MakeCmdVerifyAuthorityCertif(cheminTMP, cheminCertifPEM));
                 TraceSCOR.TraceCom(@"messageVerification = " + messageVerification);
 
                 // Success is the ": OK" that ends standard output ("chemin: OK"); a non-zero exit has
-                // already thrown in AppelOpenSLL.
+                // already thrown in AppelOpenSSL.
                 if (!messageVerification.EndsWith(": OK"))
                     throw new ExceptionsSCOR(CodeErreurSCOR.ERR_VERIF_CERTIF_AUTORITE);
 
                 TraceSCOR.TraceCom(@"MakeCmdVerifyCRLCertif");
                 // The CRL check runs second, so a chain failure is always reported as the
                 // authority error rather than the revocation error.
-                messageVerification = AppelOpenSLL(cheminOpenSSL, MakeCmdVerifyCRLCertif(cheminTMP, cheminCertifPEM));
+                messageVerification = AppelOpenSSL(cheminOpenSSL, MakeCmdVerifyCRLCertif(cheminTMP, cheminCertifPEM));
                 TraceSCOR.TraceCom(@"messageVerification = " + messageVerification);
 
                 if (!messageVerification.EndsWith(": OK"))
@@ -411,9 +411,9 @@ namespace LibSCOR.OpenSSL
 
                 // The PEM files must exist before hashing, since the hash commands read the .pem
                 // paths derived below.
-                AppelOpenSLL(cheminOpenSSL, MakeCmdCerToPem(cheminCertificatRacine));
-                AppelOpenSLL(cheminOpenSSL, MakeCmdCerToPem(cheminCertificatInter));
-                AppelOpenSLL(cheminOpenSSL, MakeCmdCRLToPem(cheminCRL));
+                AppelOpenSSL(cheminOpenSSL, MakeCmdCerToPem(cheminCertificatRacine));
+                AppelOpenSSL(cheminOpenSSL, MakeCmdCerToPem(cheminCertificatInter));
+                AppelOpenSSL(cheminOpenSSL, MakeCmdCRLToPem(cheminCRL));
                 // The DER .cer files are no longer needed once the .pem copies exist.
                 File.Delete(cheminCertificatRacine);
                 File.Delete(cheminCertificatInter);
@@ -427,9 +427,9 @@ namespace LibSCOR.OpenSSL
                 TraceSCOR.TraceCom("cheminCertificatInterPEM = " + cheminCertificatInterPEM);
                 TraceSCOR.TraceCom("cheminCRLPEM = " + cheminCRLPEM);
 
-                string certificatRacineHash = AppelOpenSLL(cheminOpenSSL, MakeCmdCerHash(cheminCertificatRacinePEM));
-                string certificatInterHash = AppelOpenSLL(cheminOpenSSL, MakeCmdCerHash(cheminCertificatInterPEM));
-                string crlHash = AppelOpenSLL(cheminOpenSSL, MakeCmdCRLHash(cheminCRLPEM));
+                string certificatRacineHash = AppelOpenSSL(cheminOpenSSL, MakeCmdCerHash(cheminCertificatRacinePEM));
+                string certificatInterHash = AppelOpenSSL(cheminOpenSSL, MakeCmdCerHash(cheminCertificatInterPEM));
+                string crlHash = AppelOpenSSL(cheminOpenSSL, MakeCmdCRLHash(cheminCRLPEM));
 
                 TraceSCOR.TraceCom("certificatRacineHash = " + certificatRacineHash);
                 TraceSCOR.TraceCom("certificatInterHash = " + certificatInterHash);
@@ -480,7 +480,7 @@ namespace LibSCOR.OpenSSL
 
             try
             {
-                AppelOpenSLL(cheminOpenSSL, MakeCmdPemToCer(cheminCertif));
+                AppelOpenSSL(cheminOpenSSL, MakeCmdPemToCer(cheminCertif));
             }
             catch (ExceptionsSCOR scor)
             {
@@ -495,7 +495,7 @@ namespace LibSCOR.OpenSSL
         /// <summary>
         /// Génère les arguments pour transformer un certificat .pem en un certificat .cer
         /// </summary>
-        /// <returns>les arguments nécessaire pour AppelOpenSLL</returns>
+        /// <returns>les arguments nécessaire pour AppelOpenSSL</returns>
         private static string MakeCmdPemToCer(string cheminCertif)
         {
             TraceSCOR.TraceCom(@"Construit la liste d'arguments à passer à OpenSSL " +
