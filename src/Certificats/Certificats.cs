@@ -142,14 +142,12 @@ namespace LibSCOR.Certificats
                     {
                         X509KeyUsageFlags keyUsage = ((X509KeyUsageExtension)extension).KeyUsages;
                         string tabKeyUsage = keyUsage.ToString();
-                        {
-                            // All three usages are required; the check reads the enum's text form,
-                            // for example "KeyEncipherment, NonRepudiation, DigitalSignature".
-                            if ((!tabKeyUsage.Contains(@"DigitalSignature")) ||
-                                (!tabKeyUsage.Contains(@"NonRepudiation")) ||
-                                (!tabKeyUsage.Contains(@"KeyEncipherment")))
-                                return false;
-                        }
+                        // All three usages are required; the check reads the enum's text form,
+                        // for example "KeyEncipherment, NonRepudiation, DigitalSignature".
+                        if ((!tabKeyUsage.Contains(@"DigitalSignature")) ||
+                            (!tabKeyUsage.Contains(@"NonRepudiation")) ||
+                            (!tabKeyUsage.Contains(@"KeyEncipherment")))
+                            return false;
                     }
                 }
             }
